@@ -103,6 +103,8 @@ namespace C56ApiWrapperDotNet.Tests
             byte[] buffer = new byte[16];
             Assert.Equal(6u, m_wrapper.C56Api_PioPrinterRead(hPrinterIo, buffer, 6, 100));
             Assert.Equal("STATUS", Encoding.ASCII.GetString(buffer, 0, 6));
+            Assert.Equal(2u, m_wrapper.C56Api_PioPrinterRead(hPrinterIo, buffer, 2, 100));
+            Assert.Equal(" O", Encoding.ASCII.GetString(buffer, 0, 2));
             Assert.True(m_wrapper.C56Api_PioPrinterReadClear(hPrinterIo));
             Assert.Equal(0u, m_wrapper.C56Api_PioPrinterRead(hPrinterIo, buffer, 16, 100));
             File.AppendAllText(reply, "BUSY");
