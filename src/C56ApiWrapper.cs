@@ -24,13 +24,13 @@ namespace C56ApiWrapperDotNet
         /// <summary>
         /// With the default CharSet, the string is marshalled as ANSI to the ANSI entry point.
         /// </summary>
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr LoadLibrary(string dllToLoad);
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr GetProcAddress(IntPtr hModule, string procedureName);
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool FreeLibrary(IntPtr hModule);
     }
 
@@ -60,46 +60,46 @@ namespace C56ApiWrapperDotNet
         /// Every delegate must match the calling convention and signature of its native export.
         /// Strings marshal as ANSI by default, and bool marshals as a 4-byte Win32 BOOL.
         /// </summary>
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PioPrintImageDel(IntPtr hPrinterIo, string strFileName,
             uint dwTimeOutMs);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PioPrinterCloseDel(IntPtr hPrinterIo);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate IntPtr C56Api_PioPrinterOpenDel(string strPrinterName,
             uint dwTimeOutMs);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PioPrinterReadClearDel(IntPtr hPrinterIo);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate uint C56Api_PioPrinterReadDel(IntPtr hPrinterIo, byte[] pubData,
             uint nData, uint dwTimeoutMs);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate uint C56Api_PioPrinterWriteDel(IntPtr hPrinterIo, byte[] pubData,
             uint nData, uint dwTimeOutMs);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PioSendFileDel(IntPtr hPrinterIo, string strFileName,
             uint dwTimeOutMs);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate void C56Api_PmEndEnumPrinterDel(IntPtr enumHandle);
 
         /// <summary>
         /// fReset is passed through unchanged on each call.
         /// </summary>
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PmEnumPrinterNameDel(IntPtr enumHandle, byte[] pubData,
             uint nData, bool fReset);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate bool C56Api_PmIsPrinterNameDel(string strPrinter);
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate IntPtr C56Api_PmStartEnumPrinterDel();
         
         #endregion // Delegates
@@ -438,14 +438,17 @@ namespace C56ApiWrapperDotNet
         {
             // The native call fills a fixed 512-byte buffer, and the name ends at the first zero
             // byte. For example, "P1" followed by a zero gives a length of 2. If no zero byte is
-            // present, all 512 bytes are decoded. A false result from the native call is returned
-            // as null, with no exception.
+            // present, all 512 bytes are decoded, as ANSI like the names the other calls pass. A
+            // false result from the native call is returned as null, with no exception.
             byte[] bytes = new byte[512];
             if (printerEnumName(enumHandle, bytes, (uint)bytes.Length, fReset))
             {
                 int length = Array.IndexOf(bytes, (byte)0);
                 if (length < 0) length = bytes.Length;
-                return Encoding.UTF8.GetString(bytes, 0, length);
+                GCHandle hBytes = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+                string strName = Marshal.PtrToStringAnsi(hBytes.AddrOfPinnedObject(), length);
+                hBytes.Free();
+                return strName;
             }
             return null;
         }
